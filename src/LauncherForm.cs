@@ -193,7 +193,7 @@ internal class LauncherForm : Form
                 Uri u = new Uri("https://kronoson.example/");
                 using (TcpClient t = new TcpClient())
                 {
-                    IAsyncResult ar = t.BeginConnect(u.Host, 7171, null, null);
+                    IAsyncResult ar = t.BeginConnect(u.Host, Cfg.GamePort, null, null);
                     // Waits at most 4 s for the connect; if it times out the client is disposed
                     // without EndConnect and the status is reported as offline.
                     if (ar.AsyncWaitHandle.WaitOne(4000) && t.Connected)

@@ -47,7 +47,7 @@ internal static class Crc
 // Baixa o que o manifesto manda.
 internal class Updater
 {
-	public string Exe = "otclient.exe";
+	public string Exe = Cfg.ExeName;
 	public readonly string Dir;
 	public Action<string, int> Progress = delegate { };
 	public string Error = "";
@@ -115,9 +115,9 @@ internal class Updater
 		if (!File.Exists(full)) return "";
 		FileInfo fi = new FileInfo(full);
 		string sz = fi.Length.ToString(), mt = fi.LastWriteTimeUtc.Ticks.ToString();
-		// Only files of 2 MiB (2 << 20) or more may reuse a cached CRC; smaller ones are always
+		// Only files of Cfg.SmallFile (2 MiB) or more may reuse a cached CRC; smaller ones are always
 		// rehashed. A hit needs both the size and the UTC write ticks to match the cached entry.
-		if (fi.Length >= 2 << 20)
+		if (fi.Length >= Cfg.SmallFile)
 		{
 			string[] e;
 			if (cache.TryGetValue(rel, out e) && e[1] == sz && e[2] == mt) return e[0];
@@ -178,6 +178,7 @@ internal class Updater
 
 	public bool Run()
 	{
+		Downloaded = Repaired = 0;
 		try
 		{
 			Progress("Procurando atualizações...", -1);

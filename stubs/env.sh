@@ -1,0 +1,16 @@
+# Sourced by the start and test commands: points updates.example, launcher.example and
+# kronoson.example at this machine, makes one self-signed certificate for them that Mono trusts,
+# builds the user32 and game client stand-ins into stubs/run, and sets the environment that the
+# launcher needs under Mono.
+stubs=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
+mkdir -p "$stubs/run"
+grep -q ' updates.example ' /etc/hosts || echo '127.0.0.1 updates.example launcher.example kronoson.example' >> /etc/hosts
+if [ ! -f "$stubs/run/cert.pem" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=updates.example \
+    -addext 'subjectAltName=DNS:updates.example,DNS:launcher.example,DNS:kronoson.example' \
+    -keyout "$stubs/run/key.pem" -out "$stubs/run/cert.pem" 2>/dev/null
+  cert-sync --user "$stubs/run/cert.pem" >/dev/null
+fi
+gcc -shared -fPIC -o "$stubs/run/libuser32.so" "$stubs/user32.c"
+mcs -nologo -out:"$stubs/run/LansaNor.exe" "$stubs/Jogo.cs"
+export MONO_IOMAP=all LD_LIBRARY_PATH="$stubs/run${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" PATH="$stubs/path:$PATH"
