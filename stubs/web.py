@@ -9,6 +9,7 @@ import functools, http.server, json, os, ssl, sys, time, zlib
 
 data, cert, key = sys.argv[1:4]
 files = os.path.join(data, 'client', 'files')
+os.makedirs(files, exist_ok=True)
 manifest = {'files': {}, 'version': int(time.time() * 1000)}
 for root, _, names in os.walk(files):
     for name in names:

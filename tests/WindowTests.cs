@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+// LauncherForm as Program opens it, on a thread of its own under Xvfb; its state is read by reflection.
+sealed class Window : IDisposable
+{
+    static readonly Type Launcher = Assembly.Load("Launcher").GetType("LauncherForm");
+    public Form Form;
+    readonly Thread ui;
+
+    public Window(string dir)
+    {
+        ManualResetEvent made = new ManualResetEvent(false);
+        ui = new Thread(() => { Form = (Form)Activator.CreateInstance(Launcher, dir); made.Set(); Application.Run(Form); });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        made.WaitOne();
+    }
+
+    public T Get<T>(string field)
+    {
+        return (T)Launcher.GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+    }
+
+    // Runs a method on the window's thread, or, as the settings menu runs RunUpdate, on a new one.
+    public void Call(string method, bool newThread = false)
+    {
+        Action call = () => Launcher.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, null);
+        if (!newThread) { Form.Invoke(call); return; }
+        Thread t = new Thread(() => call());
+        t.Start();
+        t.Join();
+        Form.Invoke((Action)delegate { });
+    }
+
+    // Waits until the work thread has ended and the server status has come.
+    public Window Idle()
+    {
+        for (int i = 0; i < 300 && (Get<bool>("busy") || Get<bool?>("online") == null); i++) Thread.Sleep(100);
+        Assert.False(Get<bool>("busy"));
+        return this;
+    }
+
+    public bool Closed(int ms) { return ui.Join(ms); }
+
+    public void Dispose()
+    {
+        if (!Closed(0)) Form.Invoke((Action)Form.Close);
+        ui.Join();
+    }
+}
+
+public class WindowTests
+{
+    [Fact]
+    public void ShowsNewsLinksUpdateAndServerStatus()
+    {
+        using (StandIns s = new StandIns().WithGame())
+        {
+            s.Write("data/things/itens.dat", "itens");
+            s.Write("noticias.txt", "Primeira\nCorpo da primeira.\r\n\r\nSegunda\nCorpo\n\n\nTerceira\n", "launcher");
+            s.Write("links.txt", "discord=https://discord.example/x\nWiki = http://wiki.example/\nloja=ftp://loja.example/\n=https://vazio.example/\nsem igual\n", "launcher");
+            s.Start();
+            string dir = StandIns.NewFolder();
+            using (Window w = new Window(dir).Idle())
+            {
+                List<string[]> news = w.Get<List<string[]>>("news");
+                Assert.Equal(new[] { "Primeira", "Corpo da primeira." }, news[0]);
+                Assert.Equal(new[] { "Segunda", "Corpo" }, news[1]);
+                Assert.Equal(new[] { "Terceira", "" }, news[2]);
+                Assert.Equal(3, news.Count);
+                Assert.Equal(new Dictionary<string, string> { { "site", "https://kronoson.example/" }, { "conta", "https://kronoson.example/" }, { "discord", "https://discord.example/x" }, { "wiki", "http://wiki.example/" } }, w.Get<Dictionary<string, string>>("links"));
+                Assert.Equal("Jogo atualizado (2 arquivos). Bom jogo!", w.Get<string>("updText"));
+                Assert.True(w.Get<bool>("ready"));
+                string version = File.ReadAllText(Path.Combine(s.Data, "client", "manifest.json"));
+                version = version.Substring(version.IndexOf("\"version\": ") + 11, 13);
+                Assert.Equal(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(long.Parse(version)).ToLocalTime().ToString("dd/MM/yyyy HH:mm"), w.Get<string>("clientVersion"));
+                string memory = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "otcr", "otclient", "otclient", "ote_updater.json"));
+                Assert.Contains("\"data/things/itens.dat\":\"", memory);
+                Assert.DoesNotContain("LansaNor.exe", memory);
+                Assert.Contains("\"__version\":\"" + version + "\"", memory);
+                Assert.True(w.Get<bool?>("online"));
+                Assert.Equal(17, w.Get<int>("players"));
+                Assert.InRange(w.Get<long>("uptime"), 0, 60);
+
+                // The settings menu's check runs the same Updater again: nothing to do now.
+                File.Delete(Path.Combine(dir, "launcher-cache.txt"));
+                w.Call("RunUpdate", true);
+                Assert.Equal("O jogo está em dia. Bom jogo!", w.Idle().Get<string>("updText"));
+            }
+        }
+    }
+
+    [Fact]
+    public void PlayStartsTheGameInItsFolderAndCloses()
+    {
+        using (StandIns s = new StandIns().WithGame().Start())
+        {
+            string dir = StandIns.NewFolder();
+            Window w = new Window(dir).Idle();
+            w.Call("Play");
+            Assert.True(w.Closed(10000));
+            string ran = Path.Combine(dir, "jogo-rodou.txt");
+            for (int i = 0; i < 100 && !File.Exists(ran); i++) Thread.Sleep(100);
+            Assert.Equal(dir + "\n", File.ReadAllText(ran));
+        }
+    }
+
+    [Fact]
+    public void WithoutServersShowsTheFailures()
+    {
+        string dir = StandIns.NewFolder();
+        using (Window w = new Window(dir).Idle())
+        {
+            Assert.Equal("Não consegui carregar as notícias (sem internet?).", w.Get<string>("newsError"));
+            Assert.StartsWith("Não consegui baixar o jogo: ", w.Get<string>("updText"));
+            Assert.False(w.Get<bool>("ready"));
+            Assert.False(w.Get<bool?>("online"));
+        }
+    }
+}
