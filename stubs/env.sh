@@ -1,15 +1,17 @@
 # Sourced by the start and test commands: points updates.example, launcher.example and
-# kronoson.example at this machine, makes one self-signed certificate for them that Mono trusts,
-# builds the user32 and game client stand-ins into stubs/run, and sets the environment that the
-# launcher needs under Mono.
+# kronoson.example at this machine, makes once per machine a self-signed certificate for them that
+# Mono trusts (in $STAND_IN_CERTS), builds the user32 and game client stand-ins into stubs/run, and sets the
+# environment that the launcher needs under Mono.
 stubs=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
-mkdir -p "$stubs/run"
+export STAND_IN_CERTS=$HOME/.config/launcher-stand-ins
+certs=$STAND_IN_CERTS
+mkdir -p "$stubs/run" "$certs"
 grep -q ' updates.example ' /etc/hosts || echo '127.0.0.1 updates.example launcher.example kronoson.example' >> /etc/hosts
-if [ ! -f "$stubs/run/cert.pem" ]; then
+if [ ! -f "$certs/cert.pem" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=updates.example \
     -addext 'subjectAltName=DNS:updates.example,DNS:launcher.example,DNS:kronoson.example' \
-    -keyout "$stubs/run/key.pem" -out "$stubs/run/cert.pem" 2>/dev/null
-  cert-sync --user "$stubs/run/cert.pem" >/dev/null
+    -keyout "$certs/key.pem" -out "$certs/cert.pem" 2>/dev/null
+  cert-sync --user "$certs/cert.pem" >/dev/null
 fi
 gcc -shared -fPIC -o "$stubs/run/libuser32.so" "$stubs/user32.c"
 mcs -nologo -out:"$stubs/run/LansaNor.exe" "$stubs/Jogo.cs"

@@ -48,7 +48,8 @@ sealed class StandIns : IDisposable
 
     public StandIns Start(bool webServer = true, bool gameServer = true)
     {
-        if (webServer) web = Run("web.py", 443, Data, Path.Combine(Stubs, "run", "cert.pem"), Path.Combine(Stubs, "run", "key.pem"));
+        string certs = Environment.GetEnvironmentVariable("STAND_IN_CERTS");
+        if (webServer) web = Run("web.py", 443, Data, Path.Combine(certs, "cert.pem"), Path.Combine(certs, "key.pem"));
         if (gameServer) game = Run("game.py", 7171, "17");
         return this;
     }
