@@ -13,6 +13,6 @@ if [ ! -f "$certs/cert.pem" ]; then
     -keyout "$certs/key.pem" -out "$certs/cert.pem" 2>/dev/null
   cert-sync --user "$certs/cert.pem" >/dev/null
 fi
-gcc -shared -fPIC -o "$stubs/run/libuser32.so" "$stubs/user32.c"
+gcc -shared -fPIC -o "$stubs/run/libuser32.so" "$stubs/user32.c" -lX11
 mcs -nologo -out:"$stubs/run/LansaNor.exe" "$stubs/Jogo.cs"
 export MONO_IOMAP=all LD_LIBRARY_PATH="$stubs/run${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" PATH="$stubs/path:$PATH"
