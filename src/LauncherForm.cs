@@ -328,7 +328,7 @@ internal class LauncherForm : Form
         }
         // newsMax is how far the list can still scroll from the current position, measured at
         // paint time; OnMouseWheel uses it as the limit.
-        newsMax = Math.Max(0, (int)(y + newsScroll - NewsList.Bottom));
+        newsMax = Math.Max(0, (int)(y - NewsList.Bottom));
         g.ResetClip();
         if (news.Count == 1) using (Font f = F("Georgia", 15, FontStyle.Italic)) Txt(g, "Sem outras notícias por enquanto.", f, Dim, NewsList.X + 18, NewsList.Y + 14, 520, 24, StringAlignment.Near);
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -27,15 +28,21 @@ sealed class Window : IDisposable
         return (T)Launcher.GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
     }
 
-    // Runs a method on the window's thread, or, as the settings menu runs RunUpdate, on a new one.
-    public void Call(string method, bool newThread = false)
+    // Runs a method of the window on its thread.
+    public void Call(string method, params object[] args)
     {
-        Action call = () => Launcher.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, null);
-        if (!newThread) { Form.Invoke(call); return; }
-        Thread t = new Thread(() => call());
+        MethodInfo m = Launcher.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+        Form.Invoke((Action)(() => m.Invoke(Form, args)));
+    }
+
+    // Runs the update again on a new thread, as the settings menu does, and lets the window take its results.
+    public Window Rerun()
+    {
+        Thread t = new Thread(() => Launcher.GetMethod("RunUpdate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, null));
         t.Start();
         t.Join();
         Form.Invoke((Action)delegate { });
+        return this;
     }
 
     // Waits until the work thread has ended and the server status has come.
@@ -90,8 +97,31 @@ public class WindowTests
 
                 // The settings menu's check runs the same Updater again: nothing to do now.
                 File.Delete(Path.Combine(dir, "launcher-cache.txt"));
-                w.Call("RunUpdate", true);
-                Assert.Equal("O jogo está em dia. Bom jogo!", w.Idle().Get<string>("updText"));
+                Assert.Equal("O jogo está em dia. Bom jogo!", w.Rerun().Idle().Get<string>("updText"));
+            }
+        }
+    }
+
+    [Fact]
+    public void NewsListScrollsToItsEndAndNoFurther()
+    {
+        using (StandIns s = new StandIns())
+        {
+            s.Write("noticias.txt", string.Join("\n\n", Enumerable.Range(1, 12).Select(i => "Notícia " + i + "\nTexto " + i)), "launcher");
+            s.Start(gameServer: false);
+            using (Window w = new Window(StandIns.NewFolder()).Idle())
+            {
+                float sc = w.Get<float>("sc");
+                MouseEventArgs down = new MouseEventArgs(MouseButtons.None, 0, (int)(1025 * sc), (int)(585 * sc), -120);
+                int last = -1;
+                for (int i = 0; i < 40 && w.Get<int>("newsScroll") != last; i++)
+                {
+                    last = w.Get<int>("newsScroll");
+                    w.Call("OnMouseWheel", down);
+                    w.Call("Refresh");
+                }
+                Assert.InRange(last, 30, 1000);
+                Assert.Equal(last, w.Get<int>("newsScroll"));
             }
         }
     }
