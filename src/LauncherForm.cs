@@ -326,9 +326,9 @@ internal class LauncherForm : Form
                 using (Pen p = new Pen(Color.FromArgb(70, 200, 170, 120))) g.DrawLine(p, (NewsList.X + 18) * sc, (y - 8) * sc, (NewsList.Right - 18) * sc, (y - 8) * sc);
             }
         }
-        // newsMax is how far the list can still scroll from the current position, measured at
-        // paint time; OnMouseWheel uses it as the limit.
-        newsMax = Math.Max(0, (int)(y - NewsList.Bottom));
+        // newsMax is how far the list can scroll from its top, measured at paint time;
+        // OnMouseWheel uses it as the limit.
+        newsMax = Math.Max(0, (int)(y + newsScroll - NewsList.Bottom));
         g.ResetClip();
         if (news.Count == 1) using (Font f = F("Georgia", 15, FontStyle.Italic)) Txt(g, "Sem outras notícias por enquanto.", f, Dim, NewsList.X + 18, NewsList.Y + 14, 520, 24, StringAlignment.Near);
     }
@@ -393,7 +393,7 @@ internal class LauncherForm : Form
     {
         // Each wheel notch (120) moves 30 design units; the offset is kept between 0 and the end
         // of the content.
-        if (Sc(NewsList).Contains(e.Location)) { newsScroll = Math.Max(0, Math.Min(newsMax + newsScroll, newsScroll - e.Delta / 4)); Invalidate(Sc(NewsList)); }
+        if (Sc(NewsList).Contains(e.Location)) { newsScroll = Math.Max(0, Math.Min(newsMax, newsScroll - e.Delta / 4)); Invalidate(Sc(NewsList)); }
         base.OnMouseWheel(e);
     }
 
