@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using Xunit;
 
 // LauncherForm as Program opens it, on a thread of its own under Xvfb; its state is read by reflection.
+// Every wait is bounded, so a window that stops answering fails its test.
 sealed class Window : IDisposable
 {
     static readonly Type Launcher = Assembly.Load("Launcher").GetType("LauncherForm");
@@ -20,7 +21,7 @@ sealed class Window : IDisposable
         ui = new Thread(() => { Form = (Form)Activator.CreateInstance(Launcher, dir); made.Set(); Application.Run(Form); });
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
-        made.WaitOne();
+        Assert.True(made.WaitOne(30000), "the window was not made");
     }
 
     public T Get<T>(string field)
@@ -28,11 +29,18 @@ sealed class Window : IDisposable
         return (T)Launcher.GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
     }
 
+    void Do(Action action)
+    {
+        IAsyncResult r = Form.BeginInvoke(action);
+        Assert.True(r.AsyncWaitHandle.WaitOne(30000), "the window did not answer");
+        Form.EndInvoke(r);
+    }
+
     // Runs a method of the window on its thread.
     public void Call(string method, params object[] args)
     {
         MethodInfo m = Launcher.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-        Form.Invoke((Action)(() => m.Invoke(Form, args)));
+        Do(() => m.Invoke(Form, args));
     }
 
     // Runs the update again on a new thread, as the settings menu does, and lets the window take its results.
@@ -40,8 +48,8 @@ sealed class Window : IDisposable
     {
         Thread t = new Thread(() => Launcher.GetMethod("RunUpdate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, null));
         t.Start();
-        t.Join();
-        Form.Invoke((Action)delegate { });
+        Assert.True(t.Join(60000), "the update did not end");
+        Do(delegate { });
         return this;
     }
 
@@ -55,10 +63,29 @@ sealed class Window : IDisposable
 
     public bool Closed(int ms) { return ui.Join(ms); }
 
+    // Runs an action on a new thread, closing each form that it opens (a launcher window once its
+    // work has ended) but the one given; returns the caption of the first.
+    public static string FirstFormOf(Action action, Form other = null)
+    {
+        Thread t = new Thread(() => action());
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        string first = null;
+        for (int i = 0; i < 600 && !t.Join(100); i++)
+            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != other).ToArray())
+            {
+                first = first ?? f.Text;
+                FieldInfo busy = f.GetType().GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance);
+                if (f.IsHandleCreated && (busy == null || !(bool)busy.GetValue(f))) f.BeginInvoke((Action)f.Close);
+            }
+        Assert.True(t.Join(0), "a form stayed open");
+        return first;
+    }
+
     public void Dispose()
     {
-        if (!Closed(0)) Form.Invoke((Action)Form.Close);
-        ui.Join();
+        if (!Closed(0)) Do(Form.Close);
+        Assert.True(Closed(30000), "the window did not close");
     }
 }
 
@@ -123,6 +150,18 @@ public class WindowTests
                 Assert.InRange(last, 30, 1000);
                 Assert.Equal(last, w.Get<int>("newsScroll"));
             }
+        }
+    }
+
+    // Open: the key's link, else the fallback's, else "Em breve!" (the caption of the launcher's messages).
+    [Fact]
+    public void LinkWithoutAnyUrlSaysEmBreve()
+    {
+        using (new StandIns().Start(gameServer: false))
+        using (Window w = new Window(StandIns.NewFolder()).Idle())
+        {
+            Assert.Null(Window.FirstFormOf(() => w.Call("Open", "noticias", "site"), w.Form));
+            Assert.Equal("Solrovik ON", Window.FirstFormOf(() => w.Call("Open", "wiki", null), w.Form));
         }
     }
 
