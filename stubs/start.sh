@@ -6,7 +6,7 @@ set -e
 dotnet build "$stubs/../src" -v q -nologo >/dev/null
 rm -rf "$stubs/run/data" && cp -r "$stubs/data" "$stubs/run/data"
 cp "$stubs/run/LansaNor.exe" "$stubs/run/data/client/files/"
-python3 "$stubs/web.py" "$stubs/run/data" "$certs/cert.pem" "$certs/key.pem" & web=$!
+python3 "$stubs/web.py" "$stubs/run/data" "$STAND_IN_CERTS/cert.pem" "$STAND_IN_CERTS/key.pem" & web=$!
 python3 "$stubs/game.py" 42 & game=$!
 trap 'kill $web $game' EXIT
 sleep 1

@@ -67,7 +67,7 @@ sealed class StandIns : IDisposable
     {
         using (Process p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Launcher.exe") + "\" --verificar \"" + dir + "\"") { UseShellExecute = false }))
         {
-            p.WaitForExit();
+            Assert.True(p.WaitForExit(120000), "the launcher did not end");
             exit = p.ExitCode;
         }
         return File.ReadAllText(Path.Combine(dir, "launcher-resultado.txt"));
