@@ -8,7 +8,8 @@ using System.Windows.Forms;
 using Xunit;
 
 // LauncherForm as Program opens it, on a thread of its own under Xvfb; its state is read by reflection.
-// Every wait is bounded, so a window that stops answering fails its test.
+// Every wait is bounded and every thread is a background one, so a window that stops answering
+// fails its test and does not keep the test run from ending.
 sealed class Window : IDisposable
 {
     static readonly Type Launcher = Assembly.Load("Launcher").GetType("LauncherForm");
@@ -18,7 +19,7 @@ sealed class Window : IDisposable
     public Window(string dir)
     {
         ManualResetEvent made = new ManualResetEvent(false);
-        ui = new Thread(() => { Form = (Form)Activator.CreateInstance(Launcher, dir); made.Set(); Application.Run(Form); });
+        ui = new Thread(() => { Form = (Form)Activator.CreateInstance(Launcher, dir); made.Set(); Application.Run(Form); }) { IsBackground = true };
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
         Assert.True(made.WaitOne(30000), "the window was not made");
@@ -46,7 +47,7 @@ sealed class Window : IDisposable
     // Runs the update again on a new thread, as the settings menu does, and lets the window take its results.
     public Window Rerun()
     {
-        Thread t = new Thread(() => Launcher.GetMethod("RunUpdate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, null));
+        Thread t = new Thread(() => Launcher.GetMethod("RunUpdate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, null)) { IsBackground = true };
         t.Start();
         Assert.True(t.Join(60000), "the update did not end");
         Do(delegate { });
@@ -67,7 +68,7 @@ sealed class Window : IDisposable
     // work has ended) but the one given; returns the caption of the first.
     public static string FirstFormOf(Action action, Form other = null)
     {
-        Thread t = new Thread(() => action());
+        Thread t = new Thread(() => action()) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
         string first = null;
