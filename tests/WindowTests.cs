@@ -19,10 +19,18 @@ sealed class Window : IDisposable
     public Window(string dir)
     {
         ManualResetEvent made = new ManualResetEvent(false);
-        ui = new Thread(() => { Form = (Form)Activator.CreateInstance(Launcher, dir); made.Set(); Application.Run(Form); }) { IsBackground = true };
+        Exception failed = null;
+        ui = new Thread(() =>
+        {
+            try { Form = (Form)Activator.CreateInstance(Launcher, dir); }
+            catch (Exception e) { failed = e; }
+            made.Set();
+            if (Form != null) Application.Run(Form);
+        }) { IsBackground = true };
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
         Assert.True(made.WaitOne(30000), "the window was not made");
+        if (failed != null) throw new Exception("the window was not made", failed);
     }
 
     public T Get<T>(string field)
