@@ -146,7 +146,7 @@ internal class LauncherForm : Form
                 // accepted, and they override the defaults set in the constructor.
                 if (i <= 0) continue;
                 string key = line.Substring(0, i).Trim().ToLowerInvariant(), val = line.Substring(i + 1).Trim();
-                if (val.StartsWith("http://") || val.StartsWith("https://")) links[key] = val;
+                if (val.StartsWith("http://") || val.StartsWith("https://")) BeginInvoke((Action)(() => links[key] = val));
             }
         }
         catch { }
@@ -443,6 +443,7 @@ internal class LauncherForm : Form
             new Thread(RunUpdate) { IsBackground = true }.Start();
         });
         m.Items.Add("Abrir a pasta do jogo", null, delegate { try { Process.Start("explorer.exe", "\"" + up.Dir + "\""); } catch { } });
+        m.Closed += delegate { BeginInvoke((Action)m.Dispose); };
         m.Show(this, at);
     }
 
