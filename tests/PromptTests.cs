@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using Xunit;
 
-// Job 2: Program.Main asks about a newer launcher before it opens the window.
+// Program.Main asks about a newer launcher before it opens the window.
 public class PromptTests
 {
     [Fact]

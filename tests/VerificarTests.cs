@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Xunit;
 
-// Job 1: Launcher.exe --verificar DIR against the update server stand-in.
+// Launcher.exe --verificar DIR against the update server stand-in.
 public class VerificarTests
 {
     [Fact]
