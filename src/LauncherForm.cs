@@ -186,42 +186,40 @@ internal class LauncherForm : Form
     // Pergunta o status estendido (info) ao servidor e lê o XML que volta: jogadores e uptime.
     void CheckServer()
     {
+        bool ok = false; int pl = -1; long upt = -1;
+        try
         {
-            bool ok = false; int pl = -1; long upt = -1;
-            try
+            Uri u = new Uri("https://kronoson.example/");
+            using (TcpClient t = new TcpClient())
             {
-                Uri u = new Uri("https://kronoson.example/");
-                using (TcpClient t = new TcpClient())
+                IAsyncResult ar = t.BeginConnect(u.Host, Cfg.GamePort, null, null);
+                // Waits at most 4 s for the connect; if it times out the client is disposed
+                // without EndConnect and the status is reported as offline.
+                if (ar.AsyncWaitHandle.WaitOne(4000) && t.Connected)
                 {
-                    IAsyncResult ar = t.BeginConnect(u.Host, Cfg.GamePort, null, null);
-                    // Waits at most 4 s for the connect; if it times out the client is disposed
-                    // without EndConnect and the status is reported as offline.
-                    if (ar.AsyncWaitHandle.WaitOne(4000) && t.Connected)
-                    {
-                        t.EndConnect(ar);
-                        // The read loop ends when the server closes the connection, when the 4 s
-                        // read timeout throws (swallowed by the inner catch), or once more than 64
-                        // KiB have arrived; whatever was gathered is still parsed.
-                        Stream s = t.GetStream(); s.ReadTimeout = 4000;
-                        byte[] req = { 6, 0, 0xFF, 0xFF, (byte)'i', (byte)'n', (byte)'f', (byte)'o' };
-                        s.Write(req, 0, req.Length);
-                        var ms = new MemoryStream(); byte[] buf = new byte[4096]; int n;
-                        try { while ((n = s.Read(buf, 0, buf.Length)) > 0) { ms.Write(buf, 0, n); if (ms.Length > 65536) break; } }
-                        catch { }
-                        string xml = Encoding.UTF8.GetString(ms.ToArray());
-                        ok = xml.Contains("<tsqp");
-                        Match mp = Regex.Match(xml, "players online=\"(\\d+)\"");
-                        Match mu = Regex.Match(xml, "uptime=\"(\\d+)\"");
-                        if (mp.Success) pl = int.Parse(mp.Groups[1].Value);
-                        if (mu.Success) upt = long.Parse(mu.Groups[1].Value);
-                    }
+                    t.EndConnect(ar);
+                    // The read loop ends when the server closes the connection, when the 4 s
+                    // read timeout throws (swallowed by the inner catch), or once more than 64
+                    // KiB have arrived; whatever was gathered is still parsed.
+                    Stream s = t.GetStream(); s.ReadTimeout = 4000;
+                    byte[] req = { 6, 0, 0xFF, 0xFF, (byte)'i', (byte)'n', (byte)'f', (byte)'o' };
+                    s.Write(req, 0, req.Length);
+                    var ms = new MemoryStream(); byte[] buf = new byte[4096]; int n;
+                    try { while ((n = s.Read(buf, 0, buf.Length)) > 0) { ms.Write(buf, 0, n); if (ms.Length > 65536) break; } }
+                    catch { }
+                    string xml = Encoding.UTF8.GetString(ms.ToArray());
+                    ok = xml.Contains("<tsqp");
+                    Match mp = Regex.Match(xml, "players online=\"(\\d+)\"");
+                    Match mu = Regex.Match(xml, "uptime=\"(\\d+)\"");
+                    if (mp.Success) pl = int.Parse(mp.Groups[1].Value);
+                    if (mu.Success) upt = long.Parse(mu.Groups[1].Value);
                 }
             }
-            catch { }
-            // The timer fires on a pool thread, so the result is marshalled to the UI thread;
-            // BeginInvoke throws once the window handle is gone, which is why it is wrapped.
-            try { BeginInvoke((Action)(() => { online = ok; players = pl; uptime = upt; Invalidate(Sc(StatusBox)); })); } catch { }
         }
+        catch { }
+        // The timer fires on a pool thread, so the result is marshalled to the UI thread;
+        // BeginInvoke throws once the window handle is gone, which is why it is wrapped.
+        try { BeginInvoke((Action)(() => { online = ok; players = pl; uptime = upt; Invalidate(Sc(StatusBox)); })); } catch { }
     }
 
     // ---------- desenho ----------
