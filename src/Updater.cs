@@ -138,7 +138,7 @@ internal class Updater
 		using (Stream src = resp.GetResponseStream())
 		using (FileStream dst = File.Create(tmp))
 		{
-			long total2 = resp.ContentLength;
+			long length = resp.ContentLength;
 			long done = 0;
 			byte[] buf = new byte[1 << 16];
 			int n;
@@ -155,8 +155,8 @@ internal class Updater
 					last = DateTime.Now;
 					// The MB sizes are shown only for files larger than 1 MiB. If ContentLength is
 					// unknown (-1), the percentage is -1.
-					string soFar = total2 > (1 << 20) ? string.Format(" ({0:0.0} de {1:0.0} MB)", done / 1048576.0, total2 / 1048576.0) : "";
-					Progress(string.Format("Baixando {0} de {1}: {2}{3}", i, total, Path.GetFileName(rel), soFar), total2 > 0 ? (int)(done * 100 / total2) : -1);
+					string soFar = length > (1 << 20) ? string.Format(" ({0:0.0} de {1:0.0} MB)", done / 1048576.0, length / 1048576.0) : "";
+					Progress(string.Format("Baixando {0} de {1}: {2}{3}", i, total, Path.GetFileName(rel), soFar), length > 0 ? (int)(done * 100 / length) : -1);
 				}
 			}
 			dst.Close();
@@ -194,8 +194,7 @@ internal class Updater
 				want[Exe] = Convert.ToString(b["checksum"]);
 			}
 			// "{0:0}" rounds the version to a whole number. For example, 12.6 becomes "13".
-			string ver = m.ContainsKey("version") ? string.Format("{0:0}", Convert.ToDouble(m["version"])) : "0";
-			Version = ver;
+			Version = m.ContainsKey("version") ? string.Format("{0:0}", Convert.ToDouble(m["version"])) : "0";
 
 			var cache = LoadCache();
 			List<string> precisa = new List<string>();
@@ -229,7 +228,7 @@ internal class Updater
 				if (i % 20 == 0) SaveCache(cache);
 			}
 			SaveCache(cache);
-			if (WriteMemory) WriteClientMemory(want, ver);
+			if (WriteMemory) WriteClientMemory(want, Version);
 			return true;
 		}
 		catch (Exception e)
