@@ -435,8 +435,8 @@ internal class LauncherForm : Form
         {
             // Ignored while an update is in progress, so two updates never run at once.
             if (busy) return;
-            // Deleting the cache file before the rerun appears intended to make Updater check
-            // every file again, as the menu text says.
+            // The cache file is deleted first, so the rerun hashes every file again, as the menu
+            // text says.
             try { File.Delete(Path.Combine(up.Dir, "launcher-cache.txt")); } catch { }
             new Thread(RunUpdate) { IsBackground = true }.Start();
         });
